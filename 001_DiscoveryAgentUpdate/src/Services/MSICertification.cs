@@ -1,0 +1,63 @@
+using log4net;
+using System;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+
+namespace DiscoveryAgentUpdate.Services
+{
+    public static class MSICertification
+    {
+        private static readonly ILog _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static bool _debug;
+
+        static MSICertification()
+        {
+            _debug = AppSettings.GetAppSettingByKey<bool>("Debug") ?? false;
+        }
+
+        /// <summary>
+        /// True only when the file's Authenticode certificate builds a valid chain with online
+        /// revocation checks and its subject has the expected CN.
+        /// </summary>
+        public static bool IsSigned(string msiPathName)
+        {
+            try
+            {
+                using (var cert = X509Certificate.CreateFromSignedFile(msiPathName))
+                using (var cert2 = new X509Certificate2(cert))
+                {
+                    // Revocation is checked for the entire chain online, so without network access
+                    // the build may fail and the file is rejected.
+                    var chain = new X509Chain()
+                    {
+                        ChainPolicy =
+                        {
+                            // Allow up to one minute for URL retrieval while building the chain
+                            UrlRetrievalTimeout = new TimeSpan(0, 1, 0),
+                            VerificationFlags = X509VerificationFlags.NoFlag,
+                            RevocationMode = X509RevocationMode.Online,
+                            RevocationFlag = X509RevocationFlag.EntireChain
+                        }
+                    };
+
+                    bool chainBuildSuccess = chain.Build(cert2);
+
+                    // Catch CN part of the subject, is Briravo
+                    if (chainBuildSuccess == true && cert2.Subject.Contains("CN=Briravo Technology"))
+                    {
+                        _log.Info($"Digital signature found: {cert2.Subject}");
+                        return true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Unsigned files make CreateFromSignedFile throw, landing here and returning
+                // false.
+                _log.Error($@"No digital signature found: {ex.Message}");
+            }
+
+            return false;
+        }
+    }
+}
