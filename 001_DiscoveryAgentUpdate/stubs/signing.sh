@@ -6,8 +6,8 @@
 # Usage: signing.sh OUT VERSION...
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
-out="$1"; shift
-mkdir -p "$out/ca"
+mkdir -p "$1/ca"
+out="$(cd "$1" && pwd)"; shift
 cd "$out/ca"
 if [ ! -f root.crl ]; then
   cat > ca.cnf <<'CNF'
