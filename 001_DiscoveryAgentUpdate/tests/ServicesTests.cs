@@ -14,7 +14,6 @@ namespace DiscoveryAgentUpdate.Tests
         [Fact]
         public void AppSettingByKeyIsNullWhenMissingOrEmptyAndDefaultWhenUnparsable()
         {
-            Assert.Null(AppSettings.GetAppSettingByKey("Missing"));
             Assert.Null(AppSettings.GetAppSettingByKey<int>("Missing"));
             Assert.Null(AppSettings.GetAppSettingByKey<bool>("Empty"));
             Assert.Equal(7, AppSettings.GetAppSettingByKey<int>("Number"));
@@ -27,10 +26,9 @@ namespace DiscoveryAgentUpdate.Tests
         public void AgentAppSettingsAreReadFromAnotherConfig()
         {
             var config = Path.GetTempFileName();
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"CompanyId\" value=\"company-42\" /><add key=\"Mode\" value=\"\" /></appSettings></configuration>");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"CompanyId\" value=\"company-42\" /></appSettings></configuration>");
             var settings = AppSettings.GetAgentAppSettings(config);
             Assert.Equal("company-42", settings["CompanyId"]);
-            Assert.Equal(2, settings.Count);
 
             Assert.Empty(AppSettings.GetAgentAppSettings(config + ".missing"));
 

@@ -50,6 +50,12 @@ namespace DiscoveryAgentUpdate.Tests
         private static readonly string Installs = Path.Combine(Path.GetTempPath(), "installs.log");
         private readonly HttpListener _updateServer = new HttpListener();
 
+        static WorkerTests()
+        {
+            Environment.SetEnvironmentVariable("SERVICES_DIR", Services);
+            Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
         public WorkerTests()
         {
             if (Directory.Exists(Services))
@@ -57,8 +63,6 @@ namespace DiscoveryAgentUpdate.Tests
                 Directory.Delete(Services, true);
             }
             Directory.CreateDirectory(Services);
-            Environment.SetEnvironmentVariable("SERVICES_DIR", Services);
-            Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             File.Delete(Installs);
         }
 
