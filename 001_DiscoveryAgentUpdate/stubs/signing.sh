@@ -2,7 +2,8 @@
 # Stand-in for a code-signing authority and the agent's build: makes a test root CA with its CRL and
 # a code-signing certificate whose subject has the CN that MSICertification expects, trusts the root
 # and its CRL in Mono's certificate store, and builds the agent stand-in at each VERSION as
-# OUT/BrowserAgent-VERSION.exe, with a signed copy OUT/BrowserAgent-VERSION-signed.exe.
+# OUT/BrowserAgent-VERSION.exe, with a signed copy OUT/BrowserAgent-VERSION-signed.exe and one
+# signed by the root itself, OUT/BrowserAgent-VERSION-root-signed.exe.
 # Usage: signing.sh OUT VERSION...
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -32,7 +33,7 @@ extendedKeyUsage = codeSigning
 authorityKeyIdentifier = keyid
 CNF
   : > index.txt; echo 01 > crlnumber
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Test Code Signing Root" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Briravo Technology Root" \
     -keyout root.key -out root.pem -config ca.cnf -extensions root 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=Briravo Technology/O=Test" -keyout signing.key -out signing.csr 2>/dev/null
   openssl x509 -req -in signing.csr -CA root.pem -CAkey root.key -set_serial 2 -days 3650 \
@@ -48,7 +49,9 @@ for version in "$@"; do
   printf '[assembly: System.Reflection.AssemblyVersion("%s")]\n[assembly: System.Reflection.AssemblyInformationalVersion("%s")]\n' \
     "$version" "$version" > "ca/version.cs"
   mcs -nologo -out:"BrowserAgent-$version.exe" "$here/BrowserAgent/Program.cs" ca/version.cs
-  rm -f "BrowserAgent-$version-signed.exe"
+  rm -f "BrowserAgent-$version-"*signed.exe
   osslsigncode sign -h sha1 -certs ca/signing.pem -key ca/signing.key \
     -in "BrowserAgent-$version.exe" -out "BrowserAgent-$version-signed.exe" >/dev/null
+  osslsigncode sign -h sha1 -certs ca/root.pem -key ca/root.key \
+    -in "BrowserAgent-$version.exe" -out "BrowserAgent-$version-root-signed.exe" >/dev/null
 done

@@ -1,10 +1,7 @@
 #!/usr/bin/env bash
-# Starts the service under its stand-ins: builds it, builds and signs the agent stand-in, installs
-# the agent (AGENT_VERSION, default 1.2.6.0) as browser_agent/ beside the service's folder,
-# registers its service Stopped with the Service Control Manager stand-in, serves the signed setup
-# (SETUP_VERSION, default 1.3.0.0) from the update server stand-in on localhost:5080, puts the
-# msiexec stand-in on PATH, then runs the service until Ctrl+C.
-# Arguments KEY=VALUE set that appSetting in the service's config, e.g. MonitorIntervalMinutes=1.
+# Stand-in for the machine the service is installed on: lays out the agent (AGENT_VERSION), its
+# Stopped service and the update server (SETUP_VERSION), then runs the service until Ctrl+C.
+# Arguments KEY=VALUE set that appSetting, e.g. MonitorIntervalMinutes=1.
 set -euo pipefail
 part="$(cd "$(dirname "$0")/.." && pwd)"
 bin="$part/bin/Debug/net48"

@@ -41,6 +41,7 @@ namespace DiscoveryAgentUpdate.Tests
         {
             Assert.True(MSICertification.IsSigned(Path.Combine(Stubs, "BrowserAgent-1.2.6.0-signed.exe")));
             Assert.False(MSICertification.IsSigned(Path.Combine(Stubs, "BrowserAgent-1.2.6.0.exe")));
+            Assert.False(MSICertification.IsSigned(Path.Combine(Stubs, "BrowserAgent-1.2.6.0-root-signed.exe")));
         }
     }
 }

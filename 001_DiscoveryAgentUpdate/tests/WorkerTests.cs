@@ -162,6 +162,9 @@ namespace DiscoveryAgentUpdate.Tests
             Assert.Contains("upgrade using EXE", log);
             Assert.Equal("setup /VERYSILENT /SUPPRESSMSGBOXES /extensionKey=company-42", File.ReadAllText(Installs).Trim());
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "DiscoveryAgentSetup.exe")));
+
+            File.WriteAllText(Path.Combine(BaseDir, "..", "browser_agent", "BrowserAgent.exe"), "");
+            Assert.Contains("upgrade using EXE", Tick("UpdateWorker"));
         }
 
         [Fact]

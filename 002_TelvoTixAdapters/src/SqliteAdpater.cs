@@ -202,6 +202,15 @@ namespace TelvoTix.Adapters
         }
 
         /// <summary>
+        /// Converts to the type, or to the type under a nullable; enums are made from their number.
+        /// </summary>
+        private static object ChangeType(object value, Type type)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            return type.IsEnum ? Enum.ToObject(type, value) : Convert.ChangeType(value, type);
+        }
+
+        /// <summary>
         /// Maps columns onto properties by name, or onto public fields when no property matches.
         /// Columns holding null are skipped, so the member keeps its default.
         /// </summary>
@@ -226,9 +235,7 @@ namespace TelvoTix.Adapters
                         }
                         else
                         {
-                            // Convert.ChangeType cannot convert to nullable or enum types, so such
-                            // properties throw here and abort the whole read.
-                            propVal = Convert.ChangeType(dataRow[oColumn.ColumnName], prop.PropertyType);
+                            propVal = ChangeType(dataRow[oColumn.ColumnName], prop.PropertyType);
                         }
                         SetPropertyValue(rval, oColumn.ColumnName, propVal);
                     }
@@ -237,7 +244,7 @@ namespace TelvoTix.Adapters
                         var field = rval.GetType().GetField(oColumn.ColumnName);
                         if (field != null)
                         {
-                            object obj = Convert.ChangeType(dataRow[oColumn.ColumnName], field.FieldType);
+                            object obj = ChangeType(dataRow[oColumn.ColumnName], field.FieldType);
                             field.SetValue(rval, obj);
                         }
                     }

@@ -17,7 +17,7 @@ namespace TelvoTix.Adapters.Tests
     public class TicketRow
     {
         public Ulid Id { get; set; }
-        public long Seats { get; set; } = -1;
+        public long? Seats { get; set; } = -1;
         public Venue Venue { get; set; } = new Venue();
         public string Note;
     }

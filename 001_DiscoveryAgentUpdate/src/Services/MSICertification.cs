@@ -1,6 +1,7 @@
 using log4net;
 using System;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace DiscoveryAgentUpdate.Services
@@ -16,8 +17,8 @@ namespace DiscoveryAgentUpdate.Services
         }
 
         /// <summary>
-        /// True only when the file's Authenticode certificate builds a valid chain with online
-        /// revocation checks and its subject has the expected CN.
+        /// True only when the file's Authenticode certificate builds a valid chain for code signing
+        /// with online revocation checks and its subject's CN is the expected one.
         /// </summary>
         public static bool IsSigned(string msiPathName)
         {
@@ -32,6 +33,7 @@ namespace DiscoveryAgentUpdate.Services
                     {
                         ChainPolicy =
                         {
+                            ApplicationPolicy = { new Oid("1.3.6.1.5.5.7.3.3") },
                             // Allow up to one minute for URL retrieval while building the chain
                             UrlRetrievalTimeout = new TimeSpan(0, 1, 0),
                             VerificationFlags = X509VerificationFlags.NoFlag,
@@ -43,7 +45,7 @@ namespace DiscoveryAgentUpdate.Services
                     bool chainBuildSuccess = chain.Build(cert2);
 
                     // Catch CN part of the subject, is Briravo
-                    if (chainBuildSuccess == true && cert2.Subject.Contains("CN=Briravo Technology"))
+                    if (chainBuildSuccess == true && cert2.GetNameInfo(X509NameType.SimpleName, false) == "Briravo Technology")
                     {
                         _log.Info($"Digital signature found: {cert2.Subject}");
                         return true;

@@ -67,12 +67,12 @@ namespace DiscoveryAgentUpdate.Workers
             {
                 using (var response = httpClient.GetAsync(responseUpdateAgent.signedUrl).Result)
                 {
-                    var streamToReadFrom = response.Content.ReadAsStreamAsync().Result;
+                    using (var streamToReadFrom = response.Content.ReadAsStreamAsync().Result)
                     // FileMode.Create truncates an existing file of the same name.
-                    var streamToWriteTo = File.Open(tempFilePath, FileMode.Create);
-                    streamToReadFrom.CopyToAsync(streamToWriteTo).Wait();
-                    streamToWriteTo.Close();
-                    streamToReadFrom.Close();
+                    using (var streamToWriteTo = File.Open(tempFilePath, FileMode.Create))
+                    {
+                        streamToReadFrom.CopyToAsync(streamToWriteTo).Wait();
+                    }
                 }
             }
 
@@ -270,7 +270,8 @@ namespace DiscoveryAgentUpdate.Workers
 
                 if (responseUpdateAgent.upgradeNow)
                 {
-                    if (new Version(assemblyProductVersion) > new Version("1.2.5.0"))
+                    // An agent version that can't be read is taken as a current agent.
+                    if (!Version.TryParse(assemblyProductVersion, out var agentVersion) || agentVersion > new Version("1.2.5.0"))
                     {
                         _log.Info("upgrade using EXE");
                         // 3. Download the Discovery Agent from the response URL
