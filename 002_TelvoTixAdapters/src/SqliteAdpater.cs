@@ -204,7 +204,7 @@ namespace TelvoTix.Adapters
         /// <summary>
         /// Converts to the type, or to the type under a nullable; enums are made from their number.
         /// </summary>
-        private static object ChangeType(object value, Type type)
+        private object ChangeType(object value, Type type)
         {
             type = Nullable.GetUnderlyingType(type) ?? type;
             return type.IsEnum ? Enum.ToObject(type, value) : Convert.ChangeType(value, type);
