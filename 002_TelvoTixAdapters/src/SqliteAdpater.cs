@@ -50,9 +50,9 @@ namespace TelvoTix.Adapters
                 // is logged without ever opening the file.
                 await connection.OpenAsync();
                 await command.ExecuteNonQueryAsync();
-            } catch (Exception C)
+            } catch (Exception ex)
             {
-                _logger.LogError(C, typeof(SqliteAdpater).Name + ":ExecuteNonQuery");
+                _logger.LogError(ex, typeof(SqliteAdpater).Name + ":ExecuteNonQuery");
             }
 
             // Runs after the catch as well, so a failed command still closes its connection.
@@ -84,9 +84,9 @@ namespace TelvoTix.Adapters
 
                 await connection.OpenAsync();
                 rval = await command.ExecuteScalarAsync();
-            } catch (Exception C)
+            } catch (Exception ex)
             {
-                _logger.LogError(C, typeof(SqliteAdpater).Name + ":ExecuteScalar");
+                _logger.LogError(ex, typeof(SqliteAdpater).Name + ":ExecuteScalar");
             }
 
 
@@ -125,11 +125,10 @@ namespace TelvoTix.Adapters
                 // held in memory at once.
                 SqliteDataReader reader = command.ExecuteReader();
 
-                DataTable schemaTable = new DataTable();
-                schemaTable.Load(reader);
-                var dataRow = schemaTable.AsEnumerable().ToList();
+                DataTable dataTable = new DataTable();
+                dataTable.Load(reader);
 
-                foreach (DataRow row in dataRow)
+                foreach (DataRow row in dataTable.AsEnumerable())
                 {
                     T o = ToObject<T>(row);
                     if (o != null)
@@ -137,9 +136,9 @@ namespace TelvoTix.Adapters
                         rval.Add(o);
                     }
                 }
-            } catch (Exception C)
+            } catch (Exception ex)
             {
-                _logger.LogError(C, typeof(SqliteAdpater).Name + ":Execute");
+                _logger.LogError(ex, typeof(SqliteAdpater).Name + ":Execute");
             }
 
 
@@ -176,20 +175,20 @@ namespace TelvoTix.Adapters
         /// Only the first two dotted segments are followed; for "A.B.C", only "B" is looked up on
         /// A's value. An intermediate value of null throws.
         /// </summary>
-        private PropertyInfo GetPropertyInfo(object target, string PropertName)
+        private PropertyInfo GetPropertyInfo(object target, string propertyName)
         {
-            if (target.GetType().GetProperties().Count(p => p.Name == PropertName.Split('.')[0]) == 0)
+            if (target.GetType().GetProperties().Count(p => p.Name == propertyName.Split('.')[0]) == 0)
             {
                 return null;
             }
 
-            if (PropertName.Split('.').Length > 1)
+            if (propertyName.Split('.').Length > 1)
             {
-                return GetPropertyInfo(target.GetType().GetProperty(PropertName.Split('.')[0]).GetValue(target, null), PropertName.Split('.')[1]);
+                return GetPropertyInfo(target.GetType().GetProperty(propertyName.Split('.')[0]).GetValue(target, null), propertyName.Split('.')[1]);
             }
             else
             {
-                return target.GetType().GetProperty(PropertName);
+                return target.GetType().GetProperty(propertyName);
             }
         }
 
@@ -244,8 +243,7 @@ namespace TelvoTix.Adapters
                         var field = rval.GetType().GetField(oColumn.ColumnName);
                         if (field != null)
                         {
-                            object obj = ChangeType(dataRow[oColumn.ColumnName], field.FieldType);
-                            field.SetValue(rval, obj);
+                            field.SetValue(rval, ChangeType(dataRow[oColumn.ColumnName], field.FieldType));
                         }
                     }
                 }
