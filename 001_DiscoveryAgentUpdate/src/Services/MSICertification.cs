@@ -42,10 +42,8 @@ namespace DiscoveryAgentUpdate.Services
                         }
                     };
 
-                    bool chainBuildSuccess = chain.Build(cert2);
-
                     // Catch CN part of the subject, is Briravo
-                    if (chainBuildSuccess == true && cert2.GetNameInfo(X509NameType.SimpleName, false) == "Briravo Technology")
+                    if (chain.Build(cert2) && cert2.GetNameInfo(X509NameType.SimpleName, false) == "Briravo Technology")
                     {
                         _log.Info($"Digital signature found: {cert2.Subject}");
                         return true;

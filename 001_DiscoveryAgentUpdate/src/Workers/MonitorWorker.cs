@@ -16,7 +16,7 @@ namespace DiscoveryAgentUpdate.Workers
         private static readonly ILog _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private Timer _timer;
         private bool _debug;
-        private int _timerInterval = 2; // Two minutes by default -> 2 minutes
+        private int _timerInterval = 2; // 2 minutes by default
 
         public MonitorWorker()
         {

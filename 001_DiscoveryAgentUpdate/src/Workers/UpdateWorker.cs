@@ -244,8 +244,7 @@ namespace DiscoveryAgentUpdate.Workers
                 dicConfigs.TryGetValue("CompanyId", out companyId);
 
                 // Throws if the agent executable is absent even though the service exists.
-                var assemblyVersion = FileVersionInfo.GetVersionInfo(exePathName);
-                var assemblyProductVersion = assemblyVersion.ProductVersion;
+                var assemblyProductVersion = FileVersionInfo.GetVersionInfo(exePathName).ProductVersion;
 
                 // Returns only when both values are missing; one of them may still be empty in the
                 // request.
@@ -355,11 +354,9 @@ namespace DiscoveryAgentUpdate.Workers
 
         private string GetConfigFilePath()
         {
-            string result = string.Empty;
-
-            return result;
+            return string.Empty;
         }
 
-        #endregion OnStart, onStop, GetConfigFilePath
+        #endregion OnStart, OnStop, GetConfigFilePath
     }
 }
